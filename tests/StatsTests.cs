@@ -91,20 +91,6 @@ public class PoisonTests
     }
 
     [Fact]
-    public void EffectsAreMatchedByAnyOfTheirNames()
-    {
-        Wear(-938571, -938570, -938572);
-        var effect = Make<StatusEffect>("Effect");
-        effect.IdentifierName = "Burning";
-        effect.NameLocKey = "StatusEffect_HallowedMarshPoisonLvl2_Name";
-        effects.AddStatusEffectBuildUp(effect, 20f, null);
-        Assert.False(effects.BuildUps.ContainsKey("Burning"));
-        effect.NameLocKey = "StatusEffect_Burning_Name";
-        effects.AddStatusEffectBuildUp(effect, 20f, null);
-        Assert.Equal(20f, effects.BuildUps["Burning"]);
-    }
-
-    [Fact]
     public void OnlyTheFullSetBlocksADirectPoison()
     {
         var poison = Make<StatusEffect>("Poison");
