@@ -90,6 +90,10 @@ public class HelmTests
         slot.CurrentVisual.GetComponent<ArmorVisuals>().ApplyToCharacterVisuals();
         Assert.Equal(before, (worn.sharedMesh, worn.sharedMaterials[0], worn.sharedMaterials[1]));
         Assert.Equal("", Log());
+
+        // A helmet visual that wakes up already named for the helmet is reskinned too.
+        var woken = Object.Instantiate(BaseHelm("-938571_MarshHelm_v", -1.6727635f));
+        Assert.Same(worn.sharedMesh, woken.GetComponentsInChildren<SkinnedMeshRenderer>(true)[0].sharedMesh);
     }
 
     [Fact]
