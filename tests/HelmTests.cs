@@ -14,6 +14,9 @@ using static Plugin;
 [TestCaseOrderer("ByName", "MarshMercenarySet.Tests")]
 public class HelmTests
 {
+    /// <summary>The head bone's height in the helmet's bind pose, which the plug-in checks.</summary>
+    private const float HeadY = -1.6727635f;
+
     /// <summary>A helmet visual as the game has it, with its head bind pose and bones.</summary>
     private static GameObject BaseHelm(string name, float headY)
     {
@@ -31,6 +34,8 @@ public class HelmTests
         return visual.gameObject;
     }
 
+    private static GameObject WornHelm() { return CustomItemVisuals.CloneAndSetVisuals(MakeItem(-938571), BaseHelm("3100081_BlueSandHelm", HeadY)); }
+
     [Fact]
     public void A_ADonorWithAnotherHeadPoseIsLeftBeforeTheHelmIsBuilt()
     {
@@ -46,7 +51,7 @@ public class HelmTests
     [Fact]
     public void B_CloningTheHelmetReskinsItOnce()
     {
-        var source = BaseHelm("3100081_BlueSandHelm_e_v", -1.6727635f);
+        var source = BaseHelm("3100081_BlueSandHelm_e_v", HeadY);
         var clone = CustomItemVisuals.CloneAndSetVisuals(MakeItem(-938571), source);
         Assert.Equal("-938571_MarshHelm_e_v", clone.name);
         var visuals = clone.GetComponent<ArmorVisuals>();
@@ -73,14 +78,14 @@ public class HelmTests
         Assert.Equal(1.6f - 1.621f, world.vertices[0].y, 4);
         Assert.Equal("[Info   :Marsh Mercenary Set] Prepared Marsh Mercenary Helm equipped with 4 vertices\n", Log());
 
-        Assert.Equal("-938571_MarshHelm_v", CustomItemVisuals.CloneAndSetVisuals(MakeItem(-938571), BaseHelm("3100081_BlueSandHelm", -1.6727635f)).name);
+        Assert.Equal("-938571_MarshHelm_v", WornHelm().name);
         Assert.Equal("", Log());
     }
 
     [Fact]
     public void C_ApplyingTheHelmetAgainChangesNothing()
     {
-        var clone = CustomItemVisuals.CloneAndSetVisuals(MakeItem(-938571), BaseHelm("3100081_BlueSandHelm", -1.6727635f));
+        var clone = WornHelm();
         var worn = clone.GetComponentsInChildren<SkinnedMeshRenderer>(true)[0];
         var before = (worn.sharedMesh, worn.sharedMaterials[0], worn.sharedMaterials[1]);
         Log();
@@ -92,14 +97,14 @@ public class HelmTests
         Assert.Equal("", Log());
 
         // A helmet visual that wakes up already named for the helmet is reskinned too.
-        var woken = Object.Instantiate(BaseHelm("-938571_MarshHelm_v", -1.6727635f));
+        var woken = Object.Instantiate(BaseHelm("-938571_MarshHelm_v", HeadY));
         Assert.Same(worn.sharedMesh, woken.GetComponentsInChildren<SkinnedMeshRenderer>(true)[0].sharedMesh);
     }
 
     [Fact]
     public void D_ReclaimingTheHelmetReleasesTheHeadBone()
     {
-        var clone = CustomItemVisuals.CloneAndSetVisuals(MakeItem(-938571), BaseHelm("3100081_BlueSandHelm", -1.6727635f));
+        var clone = WornHelm();
         var worn = clone.GetComponentsInChildren<SkinnedMeshRenderer>(true)[0];
         Assert.NotNull(worn.rootBone);
         clone.GetComponent<ArmorVisuals>().ReclaimVisuals();
