@@ -120,9 +120,9 @@ public sealed class MarshMercenarySet : BaseUnityPlugin {
     /// keep their look. The materials array is assigned back because sharedMaterials returns a copy
     /// in Unity. Logging happens only on the first paint, so repaints on equip stay silent.
     /// </summary>
-    private static void Paint(GameObject __result, int id, bool initial) {
+    private static void Paint(GameObject model, int id, bool initial) {
         var colored = 0;
-        foreach (var renderer in __result.GetComponentsInChildren<Renderer>(true)) {
+        foreach (var renderer in model.GetComponentsInChildren<Renderer>(true)) {
             if (id == ArmorId) BlueSandChestStrap.Apply(renderer, log);
             var shared = renderer.sharedMaterials;
             var changed = false;
@@ -139,8 +139,8 @@ public sealed class MarshMercenarySet : BaseUnityPlugin {
             if (changed) renderer.sharedMaterials = shared;
         }
         if (!initial) return;
-        if (colored == 0) log.LogWarning("No Blue Sand material found on " + __result.name);
-        else log.LogInfo("Assigned " + colored + " private Marsh Mercenary Set material(s) to item " + id + " on " + __result.name);
+        if (colored == 0) log.LogWarning("No Blue Sand material found on " + model.name);
+        else log.LogInfo("Assigned " + colored + " private Marsh Mercenary Set material(s) to item " + id + " on " + model.name);
     }
 
     private void Install() {
