@@ -26,38 +26,38 @@ internal static class BlueSandChestStrap
         Mesh source = skinned ? skinned.sharedMesh : filter ? filter.sharedMesh : null;
         if (!source || (source.name != "mdl_cha_blueSandArmor" &&
                 source.name != "mdl_cha_blueSandArmorWorld")) return;
-        Mesh stripless;
-        if (!StraplessMeshes.TryGetValue(source, out stripless))
+        Mesh strapless;
+        if (!StraplessMeshes.TryGetValue(source, out strapless))
         {
-            stripless = RemoveChestStrap(source);
-            StraplessMeshes.Add(source, stripless);
-            if (!stripless)
+            strapless = RemoveChestStrap(source);
+            StraplessMeshes.Add(source, strapless);
+            if (!strapless)
                 log.LogWarning("Chest strap mask did not match " + source.name);
         }
-        if (!stripless) return;
-        if (skinned) skinned.sharedMesh = stripless;
-        else filter.sharedMesh = stripless;
+        if (!strapless) return;
+        if (skinned) skinned.sharedMesh = strapless;
+        else filter.sharedMesh = strapless;
     }
     private static Mesh RemoveChestStrap(Mesh source)
     {
         // The resource named after the mesh holds the expected vertex count, index count and index
         // hash, then the count and numbers of the triangles to drop.
         using (Stream stream = typeof(BlueSandChestStrap).Assembly.GetManifestResourceStream(source.name))
-        using (var r = new BinaryReader(stream))
+        using (var reader = new BinaryReader(stream))
         {
-            int v = r.ReadInt32(), i = r.ReadInt32(); uint h = r.ReadUInt32();
+            int vertexCount = reader.ReadInt32(), indexCount = reader.ReadInt32(); uint hash = reader.ReadUInt32();
             // Any mismatch returns null, so triangles are never removed from a mesh other than the
             // expected one.
-            if (!source.isReadable || source.vertexCount != v || source.subMeshCount != 1 ||
-                source.GetIndexCount(0) != i) return null;
+            if (!source.isReadable || source.vertexCount != vertexCount || source.subMeshCount != 1 ||
+                source.GetIndexCount(0) != indexCount) return null;
             int[] original = source.GetTriangles(0);
             uint observed = 2166136261;
-            // Multiply-xor hash over every index in order, compared with the stored value.
+            // FNV-1a hash over every index in order, compared with the stored value.
             foreach (int index in original) observed = (observed ^ (uint)index) * 16777619;
-            if (observed != h) return null;
-            int count = r.ReadInt32();
+            if (observed != hash) return null;
+            int count = reader.ReadInt32();
             var stripped = new HashSet<int>();
-            for (int n = 0; n < count; n++) stripped.Add(r.ReadInt32());
+            for (int n = 0; n < count; n++) stripped.Add(reader.ReadInt32());
             var indices = new List<int>(original.Length - count * 3);
             // Triangle number is the index position divided by 3, e.g. indices 9 to 11 form
             // triangle 3 and are kept unless 3 is listed.
