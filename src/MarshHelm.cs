@@ -119,7 +119,7 @@ internal static class MarshHelm
     private static void Release(ArmorVisuals __instance)
     {
         // Nothing to undo when the equipped mesh was never built.
-        if (((ItemVisual)__instance).GetItemIDFromName() != Id || !equipped) return;
+        if (__instance.GetItemIDFromName() != Id || !equipped) return;
         // Includes inactive children; only renderers wearing the shared equipped mesh lose the
         // root bone that Apply gave them.
         foreach (var renderer in __instance.GetComponentsInChildren<SkinnedMeshRenderer>(true))
