@@ -4,13 +4,9 @@
  * of its shared mesh and swaps it in. Copies are cached per source mesh, so each source is
  * processed only once, even when the bundled mask does not match.
  */
-using System;
 using System.Collections.Generic;
 using System.IO;
-using BepInEx;
 using BepInEx.Logging;
-using HarmonyLib;
-using SideLoader;
 using UnityEngine;
 
 internal static class BlueSandChestStrap

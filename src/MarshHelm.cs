@@ -8,12 +8,9 @@
  * postfix clears the head-bone root that Apply set.
  */
 using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
 using BepInEx.Logging;
 using HarmonyLib;
-using SideLoader;
 using UnityEngine;
 
 internal static class MarshHelm
